@@ -11,7 +11,9 @@ check() { # what is checked, then a command that succeeds when it holds
   if "${@:2}" > /dev/null; then pass=$((pass + 1)); else fail=$((fail + 1)); echo "FAILED: $1"; fi
 }
 fresh() { dir=$work/$1; mkdir "$dir"; cp src/bin/Debug/net48/*.* "$dir"; }
-run() { out=$(SKYPE_HISTORY=$1 MONO_IOMAP=all timeout 60 mono "$dir/SkypeChatToTxt.exe" < /dev/null); }
+run() { # history file, or "" to leave SKYPE_HISTORY unset
+  out=$(env -u SKYPE_HISTORY ${1:+"SKYPE_HISTORY=$1"} MONO_IOMAP=all timeout 60 mono "$dir/SkypeChatToTxt.exe" < /dev/null)
+}
 # The lines the program writes for the message records of a history on standard input.
 expected() { awk -F'\t' '$1 == "message" { split($2, d, /[- ]/); printf "%s/%s/%s %s\t%s\t%s\r\n", d[2], d[3], d[1], d[4], $3, $4 }'; }
 same() { cmp -s <(printf %s "$1") <(printf %s "$2"); }
@@ -50,8 +52,7 @@ check "chats with the same members share a file" same "$(cat "$dir/skype chat 0/
 check "a failing chat reported" grep -q '^Error ' <<< "$out"
 
 # e. Without the Skype COM object nothing is exported.
-fresh missing
-out=$(env -u SKYPE_HISTORY MONO_IOMAP=all timeout 60 mono "$dir/SkypeChatToTxt.exe" < /dev/null)
+fresh missing; run ""
 check "a missing Skype reported" grep -q '^Skype COM object not installed: ' <<< "$out"
 check "no chat file written without Skype" test -z "$(find "$dir" -name '*.txt')"
 
