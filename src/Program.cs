@@ -55,10 +55,10 @@ namespace SkypeHistoryExport
 
                         string ChatFile = "\\chat";
                         foreach (string Member in MembersList.Keys)
-                            ChatFile = ChatFile + " " + Member;
+                            ChatFile = ChatFile + " " + FileNamePart(Member);
                         // Removes the current user so the name lists only the other members, then
                         // collapses the double space this leaves.
-                        ChatFile = ChatFile.Replace(CurrentUser, "").Replace("  ", " ");
+                        ChatFile = ChatFile.Replace(FileNamePart(CurrentUser), "").Replace("  ", " ");
 
                         // Caps the name at 100 characters before ".txt" is added. The leading
                         // backslash joins it to BasePath.
@@ -130,6 +130,15 @@ namespace SkypeHistoryExport
                 Console.ReadLine();
             };
 
+        }
+
+        // Replaces the characters a file name cannot hold and both path separators with "_",
+        // so a member's name stays part of one file name inside BasePath.
+        static string FileNamePart(string Name)
+        {
+            foreach (char c in Path.GetInvalidFileNameChars())
+                Name = Name.Replace(c, '_');
+            return Name.Replace('\\', '_').Replace('/', '_');
         }
     }
 }

@@ -38,16 +38,17 @@ run "$work/long.txt"
 check "a long chat written once and in order" same "$(cat "$dir/skype chat 0/chat You (you).txt")" "$(expected < "$work/long.txt")"
 check "the remaining counts printed" same "$(grep -o '^[0-9]* ' <<< "$out")" "$(printf '4000 \n3000 \n2000 ')"
 
-# c. File names: cut at 100 characters, and chats with the same members share a file.
+# c. File names: cut at 100 characters, path separators in names replaced, and chats with the same members share a file.
 # d. A chat that fails is reported, and the chats after it are still exported.
 fresh names
 pair=$(printf 'chat\tfirst\t\nmember\tyou\tYou\nmessage\t2026-01-01 10:00:00\tYou\tfrom the first\nchat\tsecond\t\nmember\tyou\tYou\nmessage\t2026-01-02 10:00:00\tYou\tfrom the second')
 { printf 'user\tme\tMe\nchat\tmany\t\n'
   for i in 11 12 13 14 15; do printf 'member\tmember%s\tMember Number %s\n' $i $i; done
-  printf 'message\t2026-01-01 09:00:00\tMe\thello all\nchat\tbroken\t\nmember\tyou\tYou\nmember\tyou\tYou\n%s\n' "$pair"
+  printf 'message\t2026-01-01 09:00:00\tMe\thello all\nchat\tpaths\t\nmember\teve\tEve/..\\..\\Ash\nchat\tbroken\t\nmember\tyou\tYou\nmember\tyou\tYou\n%s\n' "$pair"
 } > "$work/names.txt"
 run "$work/names.txt"
 check "a long name cut at 100 characters" test -f "$dir/skype chat 0/chat Member Number 11 (member11) Member Number 12 (member12) Member Number 13 (member13) Member Num.txt"
+check "a name with path separators kept in the export folder" test -f "$dir/skype chat 0/chat Eve_.._.._Ash (eve).txt"
 check "chats with the same members share a file" same "$(cat "$dir/skype chat 0/chat You (you).txt")" "$(expected <<< "$pair")"
 check "a failing chat reported" grep -q '^Error ' <<< "$out"
 
