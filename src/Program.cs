@@ -132,13 +132,13 @@ namespace SkypeHistoryExport
 
         }
 
-        // Replaces the characters a file name cannot hold and both path separators with "_",
-        // so a member's name stays part of one file name inside BasePath.
+        // Replaces the characters a file name cannot hold, "/" among them, and "\\" with "_", so a
+        // member's name stays part of one file name inside BasePath.
         static string FileNamePart(string Name)
         {
             foreach (char c in Path.GetInvalidFileNameChars())
                 Name = Name.Replace(c, '_');
-            return Name.Replace('\\', '_').Replace('/', '_');
+            return Name.Replace('\\', '_');
         }
     }
 }
