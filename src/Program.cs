@@ -132,7 +132,7 @@ namespace SkypeHistoryExport
 
         }
 
-        // Replaces the characters a file name cannot hold, "/" among them, and "\\" with "_", so a
+        // Replaces the characters a file name cannot hold, "/" among them, and the backslash with "_", so a
         // member's name stays part of one file name inside BasePath.
         static string FileNamePart(string Name)
         {
